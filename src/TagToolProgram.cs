@@ -43,6 +43,7 @@ namespace NationalInstruments.Skyline.TagTool
             Console.WriteLine("  {0}", UpdateValues(true));
             Console.WriteLine("  {0}", List(true));
             Console.WriteLine("  {0}", QueryCurrentValues(true));
+            Console.WriteLine("  {0}", QueryTimeSeries(true));
             Console.WriteLine("  {0}", DeleteAll(true));
             Console.WriteLine("  {0}", ResetAggregates(true));
             Console.WriteLine("Data types: {0} (or d,i,s,b,u64,dt)",
@@ -621,16 +622,7 @@ namespace NationalInstruments.Skyline.TagTool
             {
                 if (cv.Current != null)
                 {
-                    Console.Write("{0} {1}", cv.Current.Timestamp.ToLocalTime(), cv.Path);
-                    string value = cv.Current.Value.Value;
-                    DateTime time;
-                    if (cv.Current.Value.Type == DataType.DateTime && DateTime.TryParse(cv.Current.Value.Value, CultureInfo.CurrentCulture, DateTimeStyles.RoundtripKind, out time))
-                    {
-                        time = time.ToLocalTime();
-                        value = time.ToString(CultureInfo.CurrentCulture);
-                    }
-
-                    Console.Write(" {0}", value);
+                    PrintValue(cv.Path, cv.Current);
                 }
 
                 if (cv.Aggregates != null)
@@ -666,7 +658,33 @@ namespace NationalInstruments.Skyline.TagTool
                 return "h [-s:#] [-t:#] [paths]";
             }
 
-            throw new System.NotImplementedException();
+            int skip;
+            int take;
+            List<string> paths = ParsePaths(out skip, out take);
+
+            var request = new TagCvQueryTimeSeriesRequest(paths, skip, take, null);
+            var response = CheckError(_service.PublishSynchronousMessage(request)).ToTagCvQueryTimeSeriesResponse();
+            foreach (var value in response.Values)
+            {
+                PrintValue(value.Path, value.Value);
+                Console.WriteLine();
+            }
+
+            return null;
+        }
+
+        private static void PrintValue(string path, TimestampedValue current)
+        {
+            Console.Write("{0} {1}", current.Timestamp.ToLocalTime(), path);
+            string value = current.Value.Value;
+            DateTime time;
+            if (current.Value.Type == DataType.DateTime && DateTime.TryParse(current.Value.Value, CultureInfo.CurrentCulture, DateTimeStyles.RoundtripKind, out time))
+            {
+                time = time.ToLocalTime();
+                value = time.ToString(CultureInfo.CurrentCulture);
+            }
+
+            Console.Write(" {0}", value);
         }
 
         private string DeleteAll(bool onlyUsage = false)
@@ -699,9 +717,29 @@ namespace NationalInstruments.Skyline.TagTool
                 return "reset [-s:#] [-t:#] [searchPaths]";
             }
 
+            int skip;
+            int take;
+            List<string> paths = ParsePaths(out skip, out take);
+
+            var listReq = new TagInfoQueryTagsRequest(paths, null, null, skip, take, false, null);
+
+            var listResp = CheckError(_service.PublishSynchronousMessage(listReq)).ToTagInfoQueryTagsResponse();
+            Console.WriteLine("Found {0} matching tags", listResp.TotalCount);
+
+            var pathsWithAggregates = (from t in listResp.Tags where t != null && t.CollectAggregates select t.Path).ToList();
+            var resetMessage = new TagCvResetAggregatesRoutedMessage(pathsWithAggregates, null);
+            CheckError(_service.PublishSynchronousMessage(resetMessage));
+            return null;
+        }
+
+        /// <summary>
+        /// the paths (* when none are given) and the skip and take counts of the command's arguments
+        /// </summary>
+        private List<string> ParsePaths(out int skip, out int take)
+        {
             List<string> paths = new List<string>();
-            int skip = 0;
-            int take = 0;
+            skip = 0;
+            take = 0;
 
             foreach (var arg in _commandArgs)
             {
@@ -730,15 +768,7 @@ namespace NationalInstruments.Skyline.TagTool
                 paths.Add("*");
             }
 
-            var listReq = new TagInfoQueryTagsRequest(paths, null, null, skip, take, false, null);
-
-            var listResp = CheckError(_service.PublishSynchronousMessage(listReq)).ToTagInfoQueryTagsResponse();
-            Console.WriteLine("Found {0} matching tags", listResp.TotalCount);
-
-            var pathsWithAggregates = (from t in listResp.Tags where t != null && t.CollectAggregates select t.Path).ToList();
-            var resetMessage = new TagCvResetAggregatesRoutedMessage(pathsWithAggregates, null);
-            CheckError(_service.PublishSynchronousMessage(resetMessage));
-            return null;
+            return paths;
         }
 
         public void Dispose()
