@@ -77,8 +77,7 @@ namespace NationalInstruments.Skyline.TagTool.Tests
             string all = Run("l", _root + "/l/*");
             Assert.Contains("Found 3 matching tags", all);
             Assert.DoesNotContain("other", all);
-            Assert.Contains(_root + "/l/b", Run("l", "-k:y", _root + "/*"));
-            Assert.DoesNotContain(_root + "/l/a", Run("l", "-k:y", _root + "/*"));
+            Assert.Matches("Found 1 matching tags\nInt    " + _root + "/l/b\n$", Run("l", "-k:y", _root + "/*"));
             Assert.Matches("Found 1 matching tags\nString " + _root + "/l/c\n$", Run("l", "-p:k=v", _root + "/*"));
             Assert.Matches("Found 3 matching tags\nInt    " + _root + "/l/b\n$", Run("l", "-s:1", "-t:1", _root + "/l/*"));
         }

@@ -104,8 +104,9 @@ namespace NationalInstruments.Skyline.TagService
                     return JsonSerializer.Serialize(new TagCvQueryCurrentValuesByPathResponse
                     {
                         Values = (from path in request.Paths
-                                  where Tags.ContainsKey(path)
-                                  select new CurrentValue { Path = path, Current = Tags[path].Current, Aggregates = request.IncludeAggregates ? Tags[path].Aggregates : null }).ToList()
+                                  let stored = Tags.GetValueOrDefault(path)
+                                  where stored != null
+                                  select new CurrentValue { Path = path, Current = stored.Current, Aggregates = request.IncludeAggregates ? stored.Aggregates : null }).ToList()
                     });
                 case nameof(TagCvQueryTimeSeriesRequest):
                     var history = JsonSerializer.Deserialize<TagCvQueryTimeSeriesRequest>(json);
