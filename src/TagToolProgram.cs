@@ -121,6 +121,11 @@ namespace NationalInstruments.Skyline.TagTool
                 while (true)
                 {
                     string line = Console.ReadLine();
+                    if (line == null)
+                    {
+                        break;
+                    }
+
                     if (!string.IsNullOrWhiteSpace(line))
                     {
                         ParseArguments(line.Split(" "));
@@ -296,7 +301,7 @@ namespace NationalInstruments.Skyline.TagTool
             }
 
             properties = properties ?? new Dictionary<string, string>();
-            properties.Add("nitagRetention", retention.ToString());
+            properties.TryAdd("nitagRetention", retention.ToString());
             Tag tag = new Tag()
             {
                 Path = path,

@@ -38,9 +38,15 @@ namespace NationalInstruments.Skyline.TagTool.Tests
                 process.StandardInput.Write(input);
                 process.StandardInput.Close();
                 var error = process.StandardError.ReadToEndAsync();
-                string output = process.StandardOutput.ReadToEnd();
-                Assert.True(process.WaitForExit(60000), "TagTool did not end");
-                return (process.ExitCode, output + error.Result);
+                var output = process.StandardOutput.ReadToEndAsync();
+                bool ended = process.WaitForExit(60000);
+                if (!ended)
+                {
+                    process.Kill();
+                }
+
+                Assert.True(ended, "TagTool did not end");
+                return (process.ExitCode, output.Result + error.Result);
             }
         }
 
@@ -134,6 +140,11 @@ namespace NationalInstruments.Skyline.TagTool.Tests
             Assert.Equal(0, result.ExitCode);
             Assert.Contains("Usage:", result.Output);
             Assert.Contains(_root + "/i hello", result.Output);
+
+            // the end of input ends the session too
+            result = RunTagTool("l " + _root + "/i\n", null);
+            Assert.Equal(0, result.ExitCode);
+            Assert.Contains("Found 1 matching tags", result.Output);
         }
 
         [Fact]
