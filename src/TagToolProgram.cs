@@ -1,5 +1,4 @@
 #define CODE_ANALYSIS
-#if CODE_ANALYSIS
 #pragma warning disable SA1200 // using directive should appear within namespace
 using System;
 using System.Collections.Generic;
@@ -14,7 +13,6 @@ using System.Diagnostics.CodeAnalysis;
 using System.Globalization;
 using Console = System.Console;
 #pragma warning restore SA1200 // using directive should appear within namespace
-#endif
 
 namespace NationalInstruments.Skyline.TagTool
 {
