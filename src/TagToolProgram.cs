@@ -45,13 +45,13 @@ namespace NationalInstruments.Skyline.TagTool
             Console.WriteLine("  {0}", DeleteAll(true));
             Console.WriteLine("  {0}", ResetAggregates(true));
             Console.WriteLine("Data types: {0} (or d,i,s,b,u64,dt)",
-                string.Join(" ", from n in System.Enum.GetNames(typeof(DataType)) where n != "None" select n));
+                string.Join(" ", from n in Enum.GetNames(typeof(DataType)) where n != "None" select n));
             Console.WriteLine("Retention types: {0}",
-                string.Join(" ", System.Enum.GetNames(typeof(RetentionType))));
+                string.Join(" ", Enum.GetNames(typeof(RetentionType))));
 
             if (_interactive == false)
             {
-                System.Environment.Exit(1);
+                Environment.Exit(1);
             }
         }
 
@@ -94,7 +94,7 @@ namespace NationalInstruments.Skyline.TagTool
         {
             if (_amqpConfiguration == null)
             {
-                using (_service = new NationalInstruments.Skyline.MessageBus.MessageService(Name))
+                using (_service = new MB.MessageService(Name))
                 {
                     RunInternal();
                 }
@@ -264,7 +264,7 @@ namespace NationalInstruments.Skyline.TagTool
                 else if (arg.StartsWith("-r:", StringComparison.Ordinal))
                 {
                     string str = arg.Substring("-r:".Length);
-                    if (System.Enum.TryParse<RetentionType>(str, true, out retention) == false)
+                    if (Enum.TryParse<RetentionType>(str, true, out retention) == false)
                     {
                         Console.WriteLine("Unknown retention type: {0}", str);
                         return null;
